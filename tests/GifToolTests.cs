@@ -39,6 +39,16 @@ namespace GreenToolbox.Tests
             return path;
         }
 
+        /// <summary>Saves the image as name.png, makes name.gif from it and returns its first extracted frame.</summary>
+        private string RoundTrip(Bitmap source, string name)
+        {
+            string png = Path.Combine(dir, name + ".png");
+            source.Save(png, ImageFormat.Png);
+            int frames, w, h;
+            GifOps.EncodeGif(new string[] { png }, Path.Combine(dir, name + ".gif"), 100, 0, 0, out frames, out w, out h);
+            return GifOps.ExtractFrames(Path.Combine(dir, name + ".gif"), Path.Combine(dir, name))[0];
+        }
+
         private static bool Near(Color a, Color b, int tolerance)
         {
             return Math.Abs(a.R - b.R) <= tolerance && Math.Abs(a.G - b.G) <= tolerance && Math.Abs(a.B - b.B) <= tolerance;
@@ -117,11 +127,12 @@ namespace GreenToolbox.Tests
             string gif = Path.Combine(dir, "out.gif");
             string made = RunTool("--make", gif, "20", "150", "3", f10, f2);
             Assert.Equal("OK frames=2 size=20x10 bytes=" + new FileInfo(gif).Length, made);
-            List<GifFrameInfo> info = GifOps.ReadInfo(File.ReadAllBytes(gif));
+            byte[] raw = File.ReadAllBytes(gif);
+            List<GifFrameInfo> info = GifOps.ReadInfo(raw);
             Assert.Equal(2, info.Count);
             Assert.Equal(150, info[0].DelayMs);
             Assert.Equal(150, info[1].DelayMs);
-            Assert.Equal(3, LoopCount(File.ReadAllBytes(gif)));
+            Assert.Equal(3, LoopCount(raw));
 
             string outDir = Path.Combine(dir, "frames");
             Assert.Equal("OK frames=2", RunTool("--extract", gif, outDir));
@@ -143,10 +154,11 @@ namespace GreenToolbox.Tests
                 f.outDirOverride = Path.Combine(dir, "out");
                 string gif = f.MakeGif(new string[] { Png("a.png", 400, 2, Color.Red), Png("b.png", 400, 2, Color.Lime) });
                 Assert.Equal(f.outDirOverride, Path.GetDirectoryName(gif));
-                List<GifFrameInfo> info = GifOps.ReadInfo(File.ReadAllBytes(gif));
+                byte[] raw = File.ReadAllBytes(gif);
+                List<GifFrameInfo> info = GifOps.ReadInfo(raw);
                 Assert.Equal(2, info.Count);
                 Assert.Equal(200, info[1].DelayMs);
-                Assert.Equal(0, LoopCount(File.ReadAllBytes(gif)));
+                Assert.Equal(0, LoopCount(raw));
                 Assert.Contains("帧数 2 · 尺寸 400x2 · 每帧 200ms", f.TestLog);
 
                 string notImage = Path.Combine(dir, "note.png");
@@ -197,25 +209,18 @@ namespace GreenToolbox.Tests
         [Fact]
         public void ManyColoursAreReducedWithinTolerance()
         {
-            string png = Path.Combine(dir, "grad.png");
-            using (Bitmap b = new Bitmap(64, 64))
+            using (Bitmap a = new Bitmap(64, 64))
             {
                 for (int y = 0; y < 64; y++)
                 {
-                    for (int x = 0; x < 64; x++) { b.SetPixel(x, y, Color.FromArgb(x * 4, y * 4, (x + y) * 2)); }
+                    for (int x = 0; x < 64; x++) { a.SetPixel(x, y, Color.FromArgb(x * 4, y * 4, (x + y) * 2)); }
                 }
-                b.Save(png, ImageFormat.Png);
-            }
-            string gif = Path.Combine(dir, "grad.gif");
-            int frames, w, h;
-            GifOps.EncodeGif(new string[] { png }, gif, 100, 0, 0, out frames, out w, out h);
-            List<string> pngs = GifOps.ExtractFrames(gif, Path.Combine(dir, "grad"));
-            using (Bitmap a = new Bitmap(png))
-            using (Bitmap b = new Bitmap(pngs[0]))
-            {
-                for (int y = 0; y < 64; y++)
+                using (Bitmap b = new Bitmap(RoundTrip(a, "grad")))
                 {
-                    for (int x = 0; x < 64; x++) { Assert.True(Near(a.GetPixel(x, y), b.GetPixel(x, y), 16), x + "," + y); }
+                    for (int y = 0; y < 64; y++)
+                    {
+                        for (int x = 0; x < 64; x++) { Assert.True(Near(a.GetPixel(x, y), b.GetPixel(x, y), 16), x + "," + y); }
+                    }
                 }
             }
         }
@@ -223,20 +228,17 @@ namespace GreenToolbox.Tests
         [Fact]
         public void TransparentPixelsStayTransparent()
         {
-            string png = Path.Combine(dir, "half.png");
-            using (Bitmap b = new Bitmap(8, 8, PixelFormat.Format32bppArgb))
+            string frame;
+            using (Bitmap a = new Bitmap(8, 8, PixelFormat.Format32bppArgb))
             {
-                using (Graphics g = Graphics.FromImage(b))
+                using (Graphics g = Graphics.FromImage(a))
                 {
                     g.Clear(Color.Transparent);
                     g.FillRectangle(Brushes.Blue, 0, 0, 4, 8);
                 }
-                b.Save(png, ImageFormat.Png);
+                frame = RoundTrip(a, "half");
             }
-            string gif = Path.Combine(dir, "half.gif");
-            int frames, w, h;
-            GifOps.EncodeGif(new string[] { png }, gif, 100, 0, 0, out frames, out w, out h);
-            using (Bitmap b = new Bitmap(GifOps.ExtractFrames(gif, Path.Combine(dir, "half"))[0]))
+            using (Bitmap b = new Bitmap(frame))
             {
                 Assert.Equal(0, b.GetPixel(6, 3).A);
                 Assert.Equal(Color.Blue.ToArgb(), b.GetPixel(1, 3).ToArgb());
@@ -272,32 +274,26 @@ namespace GreenToolbox.Tests
             // several times. Each colour has its own 5-bit cache slot in MapPixels, so none is
             // approximated.
             Random rnd = new Random(7);
-            string png = Path.Combine(dir, "noise.png");
-            using (Bitmap b = new Bitmap(128, 128, PixelFormat.Format32bppArgb))
+            using (Bitmap a = new Bitmap(128, 128, PixelFormat.Format32bppArgb))
             {
                 for (int y = 0; y < 128; y++)
                 {
                     for (int x = 0; x < 128; x++)
                     {
                         int i = rnd.Next(256);
-                        b.SetPixel(x, y, Color.FromArgb((i >> 5) * 32, ((i >> 2) & 7) * 32, (i & 3) * 64));
+                        a.SetPixel(x, y, Color.FromArgb((i >> 5) * 32, ((i >> 2) & 7) * 32, (i & 3) * 64));
                     }
                 }
-                b.Save(png, ImageFormat.Png);
-            }
-            string gif = Path.Combine(dir, "noise.gif");
-            int frames, w, h;
-            GifOps.EncodeGif(new string[] { png }, gif, 100, 0, 0, out frames, out w, out h);
-            using (Bitmap a = new Bitmap(png))
-            using (Bitmap ours = new Bitmap(GifOps.ExtractFrames(gif, Path.Combine(dir, "noise"))[0]))
-            using (Bitmap gdi = new Bitmap(gif))
-            {
-                for (int y = 0; y < 128; y++)
+                using (Bitmap ours = new Bitmap(RoundTrip(a, "noise")))
+                using (Bitmap gdi = new Bitmap(Path.Combine(dir, "noise.gif")))
                 {
-                    for (int x = 0; x < 128; x++)
+                    for (int y = 0; y < 128; y++)
                     {
-                        Assert.Equal(a.GetPixel(x, y).ToArgb(), ours.GetPixel(x, y).ToArgb());
-                        Assert.Equal(a.GetPixel(x, y).ToArgb(), gdi.GetPixel(x, y).ToArgb());
+                        for (int x = 0; x < 128; x++)
+                        {
+                            Assert.Equal(a.GetPixel(x, y).ToArgb(), ours.GetPixel(x, y).ToArgb());
+                            Assert.Equal(a.GetPixel(x, y).ToArgb(), gdi.GetPixel(x, y).ToArgb());
+                        }
                     }
                 }
             }
