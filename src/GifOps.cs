@@ -32,7 +32,7 @@ namespace GreenToolbox
                 {
                     // SourceCopy copies alpha as is instead of blending it onto the new bitmap.
                     g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                    g.DrawImageUnscaled(bmp, 0, 0);
+                    g.DrawImage(bmp, new Rectangle(0, 0, w, h));
                 }
                 src = own;
             }
@@ -577,9 +577,10 @@ namespace GreenToolbox
                 if (b == 0x3B) break;
                 if (b == 0x21)
                 {
+                    if (pos + 1 >= gif.Length) break;
                     byte label = gif[pos + 1];
                     pos += 2;
-                    if (label == 0xF9)
+                    if (label == 0xF9 && pos + 3 < gif.Length)
                     {
                         int size = gif[pos];
                         // The delay is read in hundredths and stored in milliseconds. pendingDelay
@@ -682,6 +683,7 @@ namespace GreenToolbox
                 if (b == 0x3B) break;
                 if (b == 0x21)
                 {
+                    if (pos + 1 >= gif.Length) break;
                     byte label = gif[pos + 1];
                     pos += 2;
                     if (label == 0xF9 && pos + 3 < gif.Length)

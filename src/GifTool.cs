@@ -210,7 +210,14 @@ namespace GreenToolbox
                 {
                     return;
                 }
-                Log(GifInfoText(ofd.FileName));
+                try
+                {
+                    Log(GifInfoText(ofd.FileName));
+                }
+                catch (Exception ex)
+                {
+                    Log("读取信息失败：" + ex.Message);
+                }
             }
         }
 
@@ -375,9 +382,8 @@ namespace GreenToolbox
             // would count twice.
             _pass = 0; _fail = 0; _lines = new List<string>();
             _lines.Add("GIF动图工具箱 自测 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            string baseDir = string.IsNullOrEmpty(dir)
-                ? Path.Combine(Path.GetTempPath(), "gt-gif-" + Guid.NewGuid().ToString("N").Substring(0, 8))
-                : dir;
+            string baseDir = Path.Combine(string.IsNullOrEmpty(dir) ? Path.GetTempPath() : dir,
+                "gt-gif-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             try
             {
                 Directory.CreateDirectory(baseDir);
@@ -570,8 +576,8 @@ namespace GreenToolbox
             }
             finally
             {
-                // This also deletes a directory passed in by the caller, with everything in it,
-                // whether or not the run failed.
+                // Only the run's own folder is deleted, whether or not the run failed; a directory
+                // passed in by the caller keeps its other files.
                 try { Directory.Delete(baseDir, true); } catch { }
             }
 

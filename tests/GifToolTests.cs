@@ -113,7 +113,10 @@ namespace GreenToolbox.Tests
         [Fact]
         public void SelfTestPasses()
         {
-            Assert.Equal(0, GifSelfTest.Run(Path.Combine(dir, "self")));
+            string keep = Png("keep.png", 2, 2, Color.Red);
+            Assert.Equal(0, GifSelfTest.Run(dir));
+            Assert.True(File.Exists(keep));
+            Assert.Equal(new[] { keep }, Directory.GetFileSystemEntries(dir));
         }
 
         // ===== --make and --extract =====
