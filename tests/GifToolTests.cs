@@ -115,7 +115,6 @@ namespace GreenToolbox.Tests
         {
             string keep = Png("keep.png", 2, 2, Color.Red);
             Assert.Equal(0, GifSelfTest.Run(dir));
-            Assert.True(File.Exists(keep));
             Assert.Equal(new[] { keep }, Directory.GetFileSystemEntries(dir));
         }
 
