@@ -971,7 +971,7 @@ namespace GreenToolbox
             if (w == 0) return 0;
             // Weighted mean per channel, truncated: colours 10 (weight 3) and 20 (weight 1) give
             // 50/4 = 12.
-            return (int)((r / w) << 16 | (int)((g / w) << 8) | (int)(b / w));
+            return (int)((r / w) << 16 | (g / w) << 8 | (b / w));
         }
     }
 }
