@@ -418,7 +418,7 @@ namespace GreenToolbox
                         byte[] writePalette = localTable;
                         int writeSize = tableSize;
                         int localClear = clearIndex;
-                        bool sharePalette = false;
+                        bool writeLocalTable = false;
                         if (n == 0)
                         {
                             globalTable = localTable;
@@ -432,7 +432,7 @@ namespace GreenToolbox
                         }
                         else
                         {
-                            sharePalette = true;
+                            writeLocalTable = true;
                         }
 
                         int bits = 1;
@@ -472,7 +472,7 @@ namespace GreenToolbox
                         WriteShort(fs, 0);
                         WriteShort(fs, width);
                         WriteShort(fs, height);
-                        if (sharePalette)
+                        if (writeLocalTable)
                         {
                             fs.WriteByte((byte)(0x80 | (bits - 1)));
                             fs.Write(writePalette, 0, writePalette.Length);
