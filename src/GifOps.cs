@@ -417,7 +417,6 @@ namespace GreenToolbox
 
                         byte[] writePalette = localTable;
                         int writeSize = tableSize;
-                        int localClear = clearIndex;
                         bool writeLocalTable = false;
                         if (n == 0)
                         {
@@ -462,9 +461,9 @@ namespace GreenToolbox
                         // Packed field of the graphic control block, with disposal in bits 2-4.
                         // 0x09 is disposal 2 (restore to background) plus the transparency flag.
                         // 0x04 is disposal 1 (leave in place) with no transparency.
-                        fs.WriteByte((byte)(localClear >= 0 ? 0x09 : 0x04));
+                        fs.WriteByte((byte)(clearIndex >= 0 ? 0x09 : 0x04));
                         WriteShort(fs, delayCs);
-                        fs.WriteByte((byte)(localClear >= 0 ? localClear : 0));
+                        fs.WriteByte((byte)(clearIndex >= 0 ? clearIndex : 0));
                         fs.WriteByte(0);
 
                         fs.WriteByte(0x2C);
@@ -482,7 +481,7 @@ namespace GreenToolbox
                             fs.WriteByte(0);
                         }
 
-                        byte[] indices = MapPixels(px, writePalette, writeSize, localClear);
+                        byte[] indices = MapPixels(px, writePalette, writeSize, clearIndex);
                         // GIF requires an LZW minimum code size of at least 2, even for a 2-colour
                         // table.
                         int minCodeSize = Math.Max(2, bits);
@@ -694,8 +693,7 @@ namespace GreenToolbox
                         pendingTransparent = (gcp & 1) != 0;
                         // The transparent index is the fourth byte after the block size, following
                         // the packed byte and the 2-byte delay.
-                        int bj = (pos + 4 < gif.Length) ? gif[pos + 4] : 0;
-                        transIndex = bj;
+                        transIndex = (pos + 4 < gif.Length) ? gif[pos + 4] : 0;
                         pos += size + 1;
                         pos = SkipSubBlocks(gif, pos);
                     }

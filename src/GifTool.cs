@@ -225,10 +225,9 @@ namespace GreenToolbox
         {
             byte[] raw = File.ReadAllBytes(gifPath);
             List<GifFrameInfo> info = GifOps.ReadInfo(raw);
-            int totalMs;
             // Size and the per-frame time shown come from the first frame only.
             int w = info[0].Width, h = info[0].Height;
-            totalMs = 0;
+            int totalMs = 0;
             foreach (GifFrameInfo f in info)
             {
                 // A delay of 0 or less counts as 100 ms. Delays of 0, 200 and 200 total 500 ms,
