@@ -269,7 +269,7 @@ namespace GreenToolbox
             g.Add((byte)w); g.Add(0); g.Add((byte)h); g.Add(0);
             // Packed field: the top bit marks a global table, and the low bits 2 give 2^(2+1) = 8
             // entries, which matches the 8 colours written next.
-            g.Add((byte)0x82); // 有全局表，2bit
+            g.Add(0x82); // 有全局表，2bit
             g.Add(0); g.Add(0);
             // 8 色全局表
             for (int i = 0; i < 8; i++) { g.Add((byte)(i * 30)); g.Add((byte)(255 - i * 30)); g.Add((byte)(i * 10)); }
@@ -290,16 +290,16 @@ namespace GreenToolbox
             // The LZW minimum code size must match the encoder's bit width here (3 for an 8-colour
             // table).
             g.Add(3);
-            // Stored row p holds display row pass2[p], which is the GIF interlace order for 8 rows
-            // (pass 1 row 0, pass 2 row 4, pass 3 rows 2 and 6, pass 4 the odd rows). Each row's
-            // index equals its display row, so a correct decoder shows colour y on row y.
-            int[] pass2 = { 0, 4, 2, 6, 1, 3, 5, 7 };
+            // Stored row p holds display row displayRows[p], which is the GIF interlace order for 8
+            // rows (pass 1 row 0, pass 2 row 4, pass 3 rows 2 and 6, pass 4 the odd rows). Each
+            // row's index equals its display row, so a correct decoder shows colour y on row y.
+            int[] displayRows = { 0, 4, 2, 6, 1, 3, 5, 7 };
             byte[] idx = new byte[w * h];
-            for (int p = 0; p < pass2.Length; p++)
+            for (int p = 0; p < displayRows.Length; p++)
             {
                 for (int x = 0; x < w; x++)
                 {
-                    idx[p * w + x] = (byte)pass2[p];
+                    idx[p * w + x] = (byte)displayRows[p];
                 }
             }
             g.AddRange(GifOps.LzwEncode(idx, 3));
@@ -317,18 +317,18 @@ namespace GreenToolbox
             // 0 黑 · 1 红 · 2 绿 · 3 白
             g.AddRange(new byte[] { 0, 0, 0, 255, 0, 0, 0, 255, 0, 255, 255, 255 });
             // —— 底帧 8×8 红底 ——
-            byte[] step0 = new byte[8 * 8];
-            for (int i = 0; i < step0.Length; i++) { step0[i] = 1; }
-            AddRectFrame(g, 0, 0, 8, 8, 0x04, 0, step0); // 丢弃方式 1
+            byte[] baseFrame = new byte[8 * 8];
+            for (int i = 0; i < baseFrame.Length; i++) { baseFrame[i] = 1; }
+            AddRectFrame(g, 0, 0, 8, 8, 0x04, 0, baseFrame); // 丢弃方式 1
             // —— 补丁 4×4 在 (2,2)，绿底 + 透明缺口 ——
-            byte[] step1 = new byte[4 * 4];
-            for (int i = 0; i < step1.Length; i++) { step1[i] = 2; }
+            byte[] patchFrame = new byte[4 * 4];
+            for (int i = 0; i < patchFrame.Length; i++) { patchFrame[i] = 2; }
             // Index 0 is the transparent index given to AddRectFrame, so canvas pixel (2,2) must
             // keep the red of the first frame.
-            step1[0] = 0; // 左上角透明（透出底帧）
+            patchFrame[0] = 0; // 左上角透明（透出底帧）
             // 0x05 is disposal method 1 plus the transparency bit, so the red base stays under and
             // around the 4×4 patch.
-            AddRectFrame(g, 2, 2, 4, 4, 0x05, 0, step1); // 丢弃方式 1，透明色 0
+            AddRectFrame(g, 2, 2, 4, 4, 0x05, 0, patchFrame); // 丢弃方式 1，透明色 0
             g.Add(0x3B);
             return g.ToArray();
         }
@@ -436,8 +436,8 @@ namespace GreenToolbox
 
                 // —— 合成 3 帧 16×16 GIF ——
                 Color[] colors = { Color.Red, Color.Lime, Color.Blue };
-                string[] pngs = new string[3];
-                for (int i = 0; i < 3; i++)
+                string[] pngs = new string[colors.Length];
+                for (int i = 0; i < colors.Length; i++)
                 {
                     pngs[i] = Path.Combine(baseDir, "img" + (i + 1) + ".png");
                     using (Bitmap b = new Bitmap(16, 16))
@@ -479,26 +479,26 @@ namespace GreenToolbox
                 }
 
                 // —— GDI+ 自己读一遍，确认标准解码器也认 ——
-                int gl = 0; bool gok = true;
+                int gdiFrames = 0; bool gdiColorsOk = true;
                 // Image.FromStream needs its stream open for as long as the image is used, so the
                 // stream's using block encloses the image's.
                 using (FileStream fs = new FileStream(gifPath, FileMode.Open, FileAccess.Read))
                 using (Image img = Image.FromStream(fs))
                 {
                     FrameDimension dim = new FrameDimension(img.FrameDimensionsList[0]);
-                    gl = img.GetFrameCount(dim);
-                    for (int i = 0; i < gl && i < colors.Length; i++)
+                    gdiFrames = img.GetFrameCount(dim);
+                    for (int i = 0; i < gdiFrames && i < colors.Length; i++)
                     {
                         img.SelectActiveFrame(dim, i);
                         using (Bitmap fr = new Bitmap(img))
                         {
                             Color c = fr.GetPixel(8, 8);
-                            if (Math.Abs(c.R - colors[i].R) > 8 || Math.Abs(c.G - colors[i].G) > 8 || Math.Abs(c.B - colors[i].B) > 8) { gok = false; }
+                            if (Math.Abs(c.R - colors[i].R) > 8 || Math.Abs(c.G - colors[i].G) > 8 || Math.Abs(c.B - colors[i].B) > 8) { gdiColorsOk = false; }
                         }
                     }
                 }
-                Check("GDI+ 能读出 3 帧", gl, 3);
-                Check("GDI+ 读出的颜色正确", gok, true);
+                Check("GDI+ 能读出 3 帧", gdiFrames, 3);
+                Check("GDI+ 读出的颜色正确", gdiColorsOk, true);
 
                 // —— 宽度变化 ——
                 string g2 = Path.Combine(baseDir, "small.gif");
