@@ -757,14 +757,14 @@ namespace GreenToolbox
                             // Transparent pixels leave whatever earlier frames drew on the canvas.
                             if (pendingTransparent && idx == transIndex) continue;
                             int pi = idx * 3;
-                            int r = 0, g = 0, bu = 0;
+                            int r = 0, g = 0, bl = 0;
                             if (palette != null && pi + 2 < palette.Length)
                             {
-                                r = palette[pi]; g = palette[pi + 1]; bu = palette[pi + 2];
+                                r = palette[pi]; g = palette[pi + 1]; bl = palette[pi + 2];
                             }
                             // Drawn pixels are always opaque. A missing palette or an index past
                             // its end gives black.
-                            canvas[cy * cw + cx] = unchecked((int)0xFF000000) | (r << 16) | (g << 8) | bu;
+                            canvas[cy * cw + cx] = unchecked((int)0xFF000000) | (r << 16) | (g << 8) | bl;
                         }
                     }
 
