@@ -501,10 +501,10 @@ namespace GreenToolbox
                 Check("GDI+ 读出的颜色正确", gdiColorsOk, true);
 
                 // —— 宽度变化 ——
-                string g2 = Path.Combine(baseDir, "small.gif");
+                string smallGif = Path.Combine(baseDir, "small.gif");
                 // With fitWidth 8 a 16×16 source becomes 8×8, so height follows width in
                 // proportion.
-                GifOps.EncodeGif(pngs, g2, 100, 0, 8, out frames, out w, out h);
+                GifOps.EncodeGif(pngs, smallGif, 100, 0, 8, out frames, out w, out h);
                 Check("缩放后宽 8", w, 8);
                 Check("缩放后高 8", h, 8);
 
@@ -513,14 +513,14 @@ namespace GreenToolbox
                 Check("自然排序 1<2", GifOps.NaturalCompare("a1.png", "a2.png") < 0, true);
 
                 // —— 块级解码：透明色 + 矩形补丁 ——
-                string g3 = Path.Combine(baseDir, "rect.gif");
-                File.WriteAllBytes(g3, BuildRectGif());
-                List<string> rects = GifOps.ExtractFrames(g3, Path.Combine(baseDir, "rectout"));
-                Check("矩形帧拆出 2 帧", rects.Count, 2);
-                if (rects.Count == 2)
+                string rectGif = Path.Combine(baseDir, "rect.gif");
+                File.WriteAllBytes(rectGif, BuildRectGif());
+                List<string> rectFrames = GifOps.ExtractFrames(rectGif, Path.Combine(baseDir, "rectout"));
+                Check("矩形帧拆出 2 帧", rectFrames.Count, 2);
+                if (rectFrames.Count == 2)
                 {
-                    using (Bitmap f1 = new Bitmap(rects[0]))
-                    using (Bitmap f2 = new Bitmap(rects[1]))
+                    using (Bitmap f1 = new Bitmap(rectFrames[0]))
+                    using (Bitmap f2 = new Bitmap(rectFrames[1]))
                     {
                         Check("矩形帧画布尺寸", f2.Width + "x" + f2.Height, "8x8");
                         Color cOut = f2.GetPixel(0, 0);      // 补丁外：底帧红
@@ -536,13 +536,13 @@ namespace GreenToolbox
                 }
 
                 // —— 块级解码：交织（隔行） ——
-                string g4 = Path.Combine(baseDir, "inter.gif");
-                File.WriteAllBytes(g4, BuildInterlacedGif());
-                List<string> ints = GifOps.ExtractFrames(g4, Path.Combine(baseDir, "interout"));
-                bool interOk = ints.Count == 1;
+                string interlacedGif = Path.Combine(baseDir, "inter.gif");
+                File.WriteAllBytes(interlacedGif, BuildInterlacedGif());
+                List<string> interlacedFrames = GifOps.ExtractFrames(interlacedGif, Path.Combine(baseDir, "interout"));
+                bool interOk = interlacedFrames.Count == 1;
                 if (interOk)
                 {
-                    using (Bitmap b = new Bitmap(ints[0]))
+                    using (Bitmap b = new Bitmap(interlacedFrames[0]))
                     {
                         if (b.Width != 4 || b.Height != 8) { interOk = false; }
                         for (int y = 0; y < 8 && interOk; y++)
